@@ -119,6 +119,7 @@ public class PlayController : MonoBehaviour
         for (int i = 0; i < max_pred_tiles; i++)
         {
             predTile[i] = Instantiate(predTilePrefab);
+            pred_tile_info[i, 0] = -1;  //  No prediction in this slot yet.
         }
     }
 

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class ToolLock : MonoBehaviour
+{
+    public void remove()
+    {
+        Destroy(gameObject);
+    }
+}
