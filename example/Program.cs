@@ -161,7 +161,7 @@ public static class Program
     }
 
     //  Predictions stand in round brackets, the selected tile in square ones; caged ones are marked with #.
-    static bool on_board(Transform t, out int i, out int j)
+    public static bool on_board(Transform t, out int i, out int j)
     {
         i = cell(PlayController.cell_y[0] - t.position.y);
         j = cell(t.position.x - PlayController.cell_x[0]);

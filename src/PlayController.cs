@@ -104,6 +104,7 @@ public class PlayController : MonoBehaviour
         num_tools = 3;
         selected_tool_slot = -1;
         selected_tool_id = -1;
+        Tile.selected_i = Tile.selected_j = -1; //  A selection left by an earlier game is gone.
 
         // Slots from num_tools to 7 start with lock objects placed in a row below the grid.
         for (int i = num_tools; i < 8; i++)
