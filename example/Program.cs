@@ -125,6 +125,7 @@ public static class Program
         return Mathf.RoundToInt(v / PlayController.t_size);
     }
 
+    //  Predictions stand in round brackets, the selected tile in square ones; caged ones are marked with #.
     static void print()
     {
         string[,] board = new string[8, 8];
@@ -160,7 +161,6 @@ public static class Program
                 Console.WriteLine(s);
     }
 
-    //  Predictions stand in round brackets, the selected tile in square ones; caged ones are marked with #.
     public static bool on_board(Transform t, out int i, out int j)
     {
         i = cell(PlayController.cell_y[0] - t.position.y);
