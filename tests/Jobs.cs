@@ -54,6 +54,7 @@ public class Jobs : Play
         Assert.Equal(7, PlayController.filled_cells);
         Assert.Equal(GV.STATE.play, GV.state);
         Assert.Equal(3, predicted().Length);
+        Assert.Equal(-1, at(0, 0));     //  Unset prediction slots once put a 1 here on every start.
     }
 
     [Fact]
