@@ -110,7 +110,7 @@ public class PlayController : MonoBehaviour
         for (int i = num_tools; i < 8; i++)
         {
             Vector3 p = new Vector3(-4.725f + 1.35f * i, y_off - num_rows * t_size, -1f);
-            tools[i] = (GameObject)Instantiate(lockPrefab, p, Quaternion.identity);
+            tools[i] = Instantiate(lockPrefab, p, Quaternion.identity);
         }
 
         //  Setup the predition tiles.
@@ -381,7 +381,7 @@ public class PlayController : MonoBehaviour
             // Bumps the tiles next to each cell the tile passes through.
             nudge(curr_i, curr_j);
 
-            GameObject tr = (GameObject)Instantiate(trail, t.transform.position, Quaternion.identity);
+            GameObject tr = Instantiate(trail, t.transform.position, Quaternion.identity);
             tr.GetComponent<Trail>().setup(col_id);
 
             find_next_cell(curr_i, curr_j, out next_i, out next_j); // Just to calculate next_i, next_j
@@ -728,7 +728,7 @@ public class PlayController : MonoBehaviour
             is_locked = new_tile_lock_state();
         }
 
-        GameObject t = (GameObject)Instantiate(tileObj[id]);
+        GameObject t = Instantiate(tileObj[id]);
         t.GetComponent<Tile>().setup(idx_i, idx_j, is_locked);
 
         grid[idx_i, idx_j] = t;
@@ -747,7 +747,7 @@ public class PlayController : MonoBehaviour
             return;
         }
 
-        GameObject t = (GameObject)Instantiate(tileObj[id]);
+        GameObject t = Instantiate(tileObj[id]);
         t.GetComponent<Tile>().setup(idx_i, idx_j);
 
         grid[idx_i, idx_j] = t;
@@ -878,7 +878,7 @@ public class PlayController : MonoBehaviour
         }
 
         Vector3 v3 = new Vector3(cell_x[idx_j], cell_y[idx_i], -1f);
-        GameObject g = (GameObject)Instantiate(toolPrefab, v3, Quaternion.identity);
+        GameObject g = Instantiate(toolPrefab, v3, Quaternion.identity);
 
         if (free_tool_loc != -1)
         {
@@ -954,7 +954,7 @@ public class PlayController : MonoBehaviour
 
                 if (entry == "X")   //  The special X tile.
                 {
-                    GameObject t = (GameObject)Instantiate(tileObj[7]);
+                    GameObject t = Instantiate(tileObj[7]);
                     t.GetComponent<Tile>().setup(i, j, false);
 
                     grid[i, j] = t;
@@ -964,7 +964,7 @@ public class PlayController : MonoBehaviour
                 }
                 else if (int.Parse(row.Substring(j, 1)) > 0)
                 {
-                    GameObject t = (GameObject)Instantiate(tileObj[int.Parse(row.Substring(j, 1)) - 1]);
+                    GameObject t = Instantiate(tileObj[int.Parse(row.Substring(j, 1)) - 1]);
                     bool is_locked = false;
 
                     if (len > num_cols && row.Substring(j + num_cols + 1, 1) != "0")
@@ -1009,7 +1009,7 @@ public class PlayController : MonoBehaviour
 
         topBar.GetComponent<TopBar>().setup();
 
-        GameObject t2 = (GameObject)Instantiate(goalPanel);
+        GameObject t2 = Instantiate(goalPanel);
 
         predict_tiles(4);
     }
@@ -1114,7 +1114,7 @@ public class PlayController : MonoBehaviour
             yield return new WaitForSeconds(2f);
         }
 
-        GameObject g = (GameObject)Instantiate(gameoverPanel);
+        GameObject g = Instantiate(gameoverPanel);
     }
 
     /// <summary>

@@ -14,11 +14,11 @@ namespace UnityEngine
             return (T)(Object)Host.copy(original as GameObject);
         }
 
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             GameObject g = Host.copy(original as GameObject);
             g.transform.position = position;
-            return g;
+            return (T)(Object)g;
         }
 
         /// <summary>
