@@ -1009,7 +1009,7 @@ public class PlayController : MonoBehaviour
 
         topBar.GetComponent<TopBar>().setup();
 
-        GameObject t2 = Instantiate(goalPanel);
+        Instantiate(goalPanel);
 
         predict_tiles(4);
     }
@@ -1114,7 +1114,7 @@ public class PlayController : MonoBehaviour
             yield return new WaitForSeconds(2f);
         }
 
-        GameObject g = Instantiate(gameoverPanel);
+        Instantiate(gameoverPanel);
     }
 
     /// <summary>
