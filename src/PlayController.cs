@@ -109,7 +109,7 @@ public class PlayController : MonoBehaviour
         // Slots from num_tools to 7 start with lock objects placed in a row below the grid.
         for (int i = num_tools; i < 8; i++)
         {
-            Vector3 p = new Vector3(-4.725f + 1.35f * i, y_off - num_rows * t_size, -1f);
+            Vector3 p = new Vector3(x_off + t_size * i, y_off - num_rows * t_size, -1f);
             tools[i] = Instantiate(lockPrefab, p, Quaternion.identity);
         }
 
@@ -137,7 +137,7 @@ public class PlayController : MonoBehaviour
         {
             // Turns the screen position into world units and then into a grid index, using the
             // same centering as x_off and y_off.
-            float scale = Screen.height / 19.2f * 1.35f;
+            float scale = Screen.height / 19.2f * t_size;
             float x, y;
             int idx_i, idx_j;
             x = (Input.mousePosition.x - Screen.width / 2.0f) / scale;
