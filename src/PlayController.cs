@@ -281,13 +281,13 @@ public class PlayController : MonoBehaviour
             }
         }
 
-        bool more_then_once;
+        bool changed;
         
         // Relaxes in four sweep directions until a full pass changes nothing, which lets paths
         // bend around walls; the yield spreads each pass over a separate frame.
         do
         {
-            more_then_once = false;
+            changed = false;
 
             //  Go from below.
             for (int j = 0; j < num_cols; j++)
@@ -302,7 +302,7 @@ public class PlayController : MonoBehaviour
                         continue;
 
                     path_grid[i, j] = path_grid[i + 1, j] + 1;
-                    more_then_once = true;
+                    changed = true;
                 }
             }
 
@@ -317,7 +317,7 @@ public class PlayController : MonoBehaviour
                         continue;
 
                     path_grid[i, j] = path_grid[i - 1, j] + 1;
-                    more_then_once = true;
+                    changed = true;
                 }
             }
 
@@ -332,7 +332,7 @@ public class PlayController : MonoBehaviour
                         continue;
 
                     path_grid[i, j] = path_grid[i, j + 1] + 1;
-                    more_then_once = true;
+                    changed = true;
                 }
             }
 
@@ -347,13 +347,13 @@ public class PlayController : MonoBehaviour
                         continue;
 
                     path_grid[i, j] = path_grid[i, j - 1] + 1;
-                    more_then_once = true;
+                    changed = true;
                 }
             }
 
             yield return null;
 
-        } while (more_then_once);
+        } while (changed);
     }
 
     /// <summary>
@@ -786,25 +786,25 @@ public class PlayController : MonoBehaviour
         if (filled_cells + more_tiles > total_cells)
             more_tiles = total_cells - filled_cells;
 
-        int i, k = 0, v = 0;
+        int i, idx_i = 0, idx_j = 0;
 
         for (i = 0; i < more_tiles; i++)
         {
-            find_empty_cell(out k, out v);
+            find_empty_cell(out idx_i, out idx_j);
 
-            set_pred_tile(i, Random.Range(0, max_id), k, v, new_tile_lock_state());
+            set_pred_tile(i, Random.Range(0, max_id), idx_i, idx_j, new_tile_lock_state());
 
             // Marks each chosen cell as filled for a moment so the next prediction picks a
             // different cell; the second loop clears these marks.
-            grid[k, v] = predTile[i];
+            grid[idx_i, idx_j] = predTile[i];
         }
 
         for (i = 0; i < more_tiles; i++)
         {
-            k = pred_tile_info[i, 1];
-            v = pred_tile_info[i, 2];
+            idx_i = pred_tile_info[i, 1];
+            idx_j = pred_tile_info[i, 2];
 
-            grid[k, v] = null;
+            grid[idx_i, idx_j] = null;
         }
 
         // Unused prediction slots are cleared and hidden so add_tile skips them.
